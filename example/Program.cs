@@ -37,7 +37,12 @@ while ((line = Console.ReadLine()?.Trim()) != null)
                 Console.WriteLine("  your health: " + Health(game.Character));
                 break;
             case "kill":
-                Entity unit = game.LastSpawned == Entity.Null ? game.Target : game.LastSpawned;
+                if (!game.Server.EntityManager.Exists(game.LastSpawned))
+                {
+                    Console.WriteLine("  No summoned unit is alive.");
+                    break;
+                }
+                Entity unit = game.LastSpawned;
                 game.Kill(unit);
                 Console.WriteLine("  " + unit + " health: " + Health(unit));
                 break;
@@ -53,7 +58,6 @@ while ((line = Console.ReadLine()?.Trim()) != null)
                 break;
             case "f8":
                 game.Press(KeyCode.F8);
-                game.Frame();
                 break;
             case "click":
                 bool counted = words.Length > 2 && int.TryParse(words[^1], out _);

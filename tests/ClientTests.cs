@@ -9,16 +9,9 @@ using Xunit;
 
 namespace NocturneCraft.Tests;
 
-[Collection("game")]
-public sealed class ClientTests
+public sealed class ClientTests : GameTests
 {
-    private readonly GameFixture _f;
-
-    public ClientTests(GameFixture fixture)
-    {
-        _f = fixture;
-        _f.Reset();
-    }
+    public ClientTests(GameFixture fixture) : base(fixture) { }
 
     [Fact]
     public void Panel_buttons_send_their_commands_show_the_replies_and_block_input_while_open()

@@ -8,18 +8,9 @@ using Xunit;
 
 namespace NocturneCraft.Tests;
 
-[Collection("game")]
-public sealed class CombatTests
+public sealed class CombatTests : GameTests
 {
-    private readonly GameFixture _f;
-    private Entity Player => _f.Game.Character;
-    private Entity Target => _f.Game.Target;
-
-    public CombatTests(GameFixture fixture)
-    {
-        _f = fixture;
-        _f.Reset();
-    }
+    public CombatTests(GameFixture fixture) : base(fixture) { }
 
     [Fact]
     public void Pta_bursts_on_the_third_hit_and_aery_adds_its_bonus_once()

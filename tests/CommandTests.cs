@@ -12,17 +12,9 @@ using Xunit;
 
 namespace NocturneCraft.Tests;
 
-[Collection("game")]
-public sealed class CommandTests
+public sealed class CommandTests : GameTests
 {
-    private readonly GameFixture _f;
-    private Entity Player => _f.Game.Character;
-
-    public CommandTests(GameFixture fixture)
-    {
-        _f = fixture;
-        _f.Reset();
-    }
+    public CommandTests(GameFixture fixture) : base(fixture) { }
 
     [Fact]
     public void Load_binds_the_config_writes_the_debug_log_patches_and_starts_both_behaviours()

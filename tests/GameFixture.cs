@@ -106,3 +106,19 @@ public sealed class GameFixture
 
 [CollectionDefinition("game")]
 public sealed class GameCollection : ICollectionFixture<GameFixture> { }
+
+/// <summary>Each test starts from a player with no boss kit, no items and a neutral rune.</summary>
+[Collection("game")]
+public abstract class GameTests
+{
+    protected readonly GameFixture _f;
+
+    protected GameTests(GameFixture fixture)
+    {
+        _f = fixture;
+        _f.Reset();
+    }
+
+    protected Entity Player => _f.Game.Character;
+    protected Entity Target => _f.Game.Target;
+}
