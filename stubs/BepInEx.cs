@@ -69,17 +69,8 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        internal ConfigEntry(string section, string key, T value, string description)
-        {
-            Section = section;
-            Key = key;
-            Value = value;
-            Description = description;
-        }
+        internal ConfigEntry(T value) { Value = value; }
 
-        public string Section { get; }
-        public string Key { get; }
-        public string Description { get; }
         public T Value { get; }
     }
 
@@ -119,7 +110,7 @@ namespace BepInEx.Configuration
             _bound.RemoveAll(entry => entry.Section == section && entry.Key == key);
             _bound.Add((section, key, description, Convert.ToString(value, CultureInfo.InvariantCulture)));
             Save();
-            return new ConfigEntry<T>(section, key, value, description);
+            return new ConfigEntry<T>(value);
         }
 
         public void Save()

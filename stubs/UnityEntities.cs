@@ -308,9 +308,6 @@ namespace Unity.Mathematics
         public float x, y, z, w;
         public quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static readonly quaternion identity = new quaternion(0f, 0f, 0f, 1f);
-
-        /// <summary>A turn of the given radians about the up axis.</summary>
-        public static quaternion RotateY(float angle) => new quaternion(0f, (float)Math.Sin(angle / 2), 0f, (float)Math.Cos(angle / 2));
     }
 
     public static class math
