@@ -501,9 +501,9 @@ internal static class NocturneUi
             // A "Kill Dracula" line means the path is still sealed, so every tier stays locked.
             if (line.StartsWith("Kill Dracula") ) return;
             if (!line.StartsWith("Nocturne path progress:")) continue;
-            // Tokens are separated by double spaces. Only "[x]" (done) and "[>]" (next) tokens
-            // change a tier, and all other tokens are skipped.
-            string[] tokens = line.Split(new[] { "  " }, StringSplitOptions.RemoveEmptyEntries);
+            // After the prefix, tokens are separated by double spaces. Only "[x]" (done) and "[>]"
+            // (next) tokens change a tier, and all other tokens are skipped.
+            string[] tokens = line.Substring("Nocturne path progress:".Length).Split(new[] { "  " }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string raw in tokens)
             {
                 string token = raw.Trim();

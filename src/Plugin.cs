@@ -1031,9 +1031,8 @@ namespace NocturneMod
                 var parts = new List<string>();
                 foreach (Entity buff in itemBuffs)
                     parts.Add(DescribeStatBuffer(entityManager, buff));
-                // Compares the number of item-prefab buffs owned by the player with the number of
-                // selected items.
-                string mismatch = itemBuffs.Count == selectedItems.Count ? string.Empty : " MISMATCH (expected " + selectedItems.Count + ")";
+                // One item-prefab buff carries every selected item, so anything but one is a mismatch.
+                string mismatch = itemBuffs.Count == 1 ? string.Empty : " MISMATCH (expected 1)";
                 ctx.Reply("Items: " + selectedItems.Count + "/" + ItemSlotLimit + ", buff entities " + itemBuffs.Count + mismatch + " | " + string.Join(" + ", parts));
             }
 
@@ -2157,7 +2156,7 @@ namespace NocturneMod
         private static void LoadNocturneCatalog()
         {
             AddNocturneTier(1, "voidking", "The Void King", 93, "voidking", 591725925, "Void Step, Spectral Beam, Spectral Blast, Orb Barrage, Rings of Terror, Spectral Hell",
-                new[] { 797450963, 2099754785, 1173842428, 1990869093, -616120746, 1680946425 });
+                new[] { 797450963, 2099754785, 1173842428, 1990869093, -616120746, 1185642044 });
             SetBossStats("voidking", PercentStat(UnitStatType.SpellPower, 0.15f), PercentStat(UnitStatType.MaxHealth, 0.12f), PercentStat(UnitStatType.SpellCooldownRecoveryRate, 0.12f));
             AddNocturneTier(2, "bloodqueen", "The Blood Queen", 95, "bloodqueen", -484556888, "Down Swing, Blood Bolt Swarm, Blood Shower, Ring of Blood, Frost Nova, Ice Breaker",
                 new[] { -459642635, -1940289109, -1765846328, -7407393, 1624827356, -743963442 });
@@ -2166,7 +2165,7 @@ namespace NocturneMod
                 new[] { 613355091, -985136954, 1964067196, 526997488, 840159262, 69086718 });
             SetBossStats("mordekaiser", PercentStat(UnitStatType.PhysicalPower, 0.20f), PercentStat(UnitStatType.MaxHealth, 0.20f), PercentStat(UnitStatType.PhysicalResistance, 0.15f), PercentStat(UnitStatType.SpellResistance, 0.15f));
             AddNocturneTier(4, "viego", "Viego, the Ruined King", 98, "viego", -1383529374, "Blade Combo, Cutting Wind, Shadow Dance, Slicing Dash, Sword Throw, Quick Teleport",
-                new[] { 139802405, -315621824, 168833229, -385314771, 532210332, 797450963 });
+                new[] { 139802405, -315621824, 168833229, -407341422, 532210332, 797450963 });
             SetBossStats("viego", PercentStat(UnitStatType.PhysicalPower, 0.24f), PercentStat(UnitStatType.PrimaryAttackSpeed, 0.15f), PercentStat(UnitStatType.MaxHealth, 0.18f), PercentStat(UnitStatType.MovementSpeed, 0.08f));
             AddNocturneTier(5, "nocturne", "Nocturne, the Eternal Nightmare", 100, "nocturne", -327335305, "Quick Teleport, Blood Bolt Swarm, Rings of Terror, Spectral Hell, Holy Spinners, Summon Angel",
                 new[] { 797450963, -1940289109, -616120746, 1185642044, -1852467646, 1825130923 });

@@ -29,6 +29,10 @@ public sealed class ClientTests : GameTests
         _f.Game.Click("Status");
         _f.Game.Click("Check status");
         Assert.Contains("- Boss: Dracula the Immortal King (skills + stats) | +12% spell power, +8% max health, +10% spell cooldown recovery", _f.Game.UiLines());
+        _f.Chat(".nocturne admin 1");
+        _f.Game.Click("Nocturne");
+        _f.Game.Click("Refresh progress");
+        Assert.Contains(_f.Game.UiLines(), line => line.StartsWith("Next         The Void King  (lvl 93)"));
 
         float z = ClientZ();
         _f.Game.Press(KeyCode.W);

@@ -91,6 +91,11 @@ public sealed class CommandTests : GameTests
         Assert.StartsWith("The Blood Queen abilities equipped", _f.Chat(".boss bloodqueen").Single());
         Assert.StartsWith("Mordekaiser, the Iron Revenant is sealed.", _f.Chat(".boss mordekaiser").Single());
         Assert.StartsWith("Unknown challenger: dracula.", _f.Chat(".nocturne summon dracula").Single());
+        _f.Chat(".nocturne admin 6");
+        _f.Chat(".boss viego");
+        Assert.Equal(-407341422, _f.Slots()[4]); // Slicing Dash
+        _f.Chat(".boss voidking");
+        Assert.Equal(1185642044, _f.Slots()[6]); // Spectral Hell
     }
 
     [Fact]
@@ -98,12 +103,13 @@ public sealed class CommandTests : GameTests
     {
         _f.Chat(".boss dracula");
         _f.Chat(".item buy 1031");
+        _f.Chat(".item buy 1011");
         _f.Chat(".rune precision conqueror");
         _f.Game.Hit(_f.Game.Target, 1f);
         List<string> lines = _f.Chat(".checkbuffs");
         Assert.Equal("Boss: Dracula the Immortal King (skills + stats) | +12% spell power, +8% max health, +10% spell cooldown recovery", lines[0]);
         Assert.Equal("Rune: conqueror | active proc: +3.6 physical power, +3.6 spell power", lines[1]);
-        Assert.Equal("Items: 1/5, buff entities 1 | +40 physical resistance", lines[2]);
+        Assert.Equal("Items: 2/5, buff entities 1 | +40 physical resistance, +350 max health", lines[2]);
         Assert.Equal(lines, _f.Chat(".menu 5"));
     }
 
