@@ -14,7 +14,7 @@ var game = new LocalGame();
 Paths.ConfigPath = Path.Combine(AppContext.BaseDirectory, "config");
 IL2CPPChainloader.LoadPlugins(typeof(NocturneMod.Plugin).Assembly);
 game.Frame(LocalGame.ReplyFrames);
-Console.WriteLine("Chat lines start with '.', e.g. .bosses list. Acts: hit [amount], behit [amount], kill, unlock, frames <n>, wait <seconds>, f8, click <label> [n], panel, quit.");
+Console.WriteLine("Chat lines start with '.', e.g. .bosses list. Acts: hit [amount], behit [amount], kill, respawn, unlock, frames <n>, wait <seconds>, f8, click <label> [n], panel, quit.");
 
 string line;
 while ((line = Console.ReadLine()?.Trim()) != null)
@@ -45,6 +45,10 @@ while ((line = Console.ReadLine()?.Trim()) != null)
                 Entity unit = game.LastSpawned;
                 game.Kill(unit);
                 Console.WriteLine("  " + unit + " health: " + Health(unit));
+                break;
+            case "respawn":
+                game.Respawn();
+                Console.WriteLine("  Your character was made anew.");
                 break;
             case "unlock":
                 game.UnlockVBlood(GamePrefabs.DraculaVBlood);

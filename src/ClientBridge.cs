@@ -191,7 +191,7 @@ internal static class ClientBridge
     {
         try
         {
-            if (_queriesReady && LocalUser == Entity.Null)
+            if (_queriesReady && !world.EntityManager.Exists(LocalUser))
             {
                 // The first match is taken, and the Temp array is disposed even if indexing
                 // throws.
@@ -199,7 +199,7 @@ internal static class ClientBridge
                 try { if (users.Length > 0) LocalUser = users[0]; }
                 finally { users.Dispose(); }
             }
-            if (_queriesReady && LocalCharacter == Entity.Null)
+            if (_queriesReady && !world.EntityManager.Exists(LocalCharacter))
             {
                 var chars = _charQuery.ToEntityArray(Allocator.Temp);
                 try { if (chars.Length > 0) LocalCharacter = chars[0]; }

@@ -2374,8 +2374,8 @@ namespace NocturneMod
             error = null;
 
             // Summons are tracked for the whole server, not per player. Any entry still within its
-            // Deadline plus 30 seconds blocks every new summon, and entries past that window are
-            // dropped here.
+            // Deadline plus 30 seconds, or whose boss still exists, blocks every new summon, and
+            // other entries are dropped here.
             for (int i = ActiveSummons.Count - 1; i >= 0; i--)
             {
                 ActiveSummon summon = ActiveSummons[i];
@@ -2385,8 +2385,9 @@ namespace NocturneMod
                     continue;
                 }
                 // For example, a boss boosted at t=100 s has Deadline 130, so new summons are
-                // refused until t=160 unless the tick removed the entry earlier.
-                if (Time.timeAsDouble < summon.Deadline + 30)
+                // refused until t=160, and after that while the boss exists, unless the tick
+                // removed the entry earlier.
+                if (Time.timeAsDouble < summon.Deadline + 30 || entityManager.Exists(summon.Boss))
                 {
                     error = "A Nocturne summon is already active. Deal with it first.";
                     return false;
@@ -2483,7 +2484,7 @@ namespace NocturneMod
                 {
                     // Locate the spawned challenger: nearest unit of the summoned prefab near the
                     // recorded summon point.
-                    if (summon.Boss == Entity.Null || !entityManager.Exists(summon.Boss))
+                    if (summon.Boss == Entity.Null)
                     {
                         // If no unit is found before the appearance deadline, the summon is
                         // dropped and no progress is given.

@@ -1,7 +1,7 @@
 // Stand-in for one local game session of the game: a Server world and a client world with the
 // game's systems, one player (user and character, with 8 ability slots) and a target dummy, a
 // frame step, and the player's acts: chat, hits through an owned spell source, being hit, a kill,
-// a V Blood unlock, key presses, and reading or clicking the UI that is on screen.
+// a respawn, a V Blood unlock, key presses, and reading or clicking the UI that is on screen.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -68,8 +68,7 @@ namespace ProjectM
             EntityManager client = Client.EntityManager;
             ClientUser = client.CreateEntity(ComponentType.ReadWrite<LocalUser>(), ComponentType.ReadWrite<NetworkId>());
             client.SetComponentData(ClientUser, new NetworkId { Normal = UserNetworkId });
-            ClientCharacter = client.CreateEntity(ComponentType.ReadWrite<LocalCharacter>(), ComponentType.ReadWrite<NetworkId>(), ComponentType.ReadWrite<Unity.Transforms.Translation>());
-            client.SetComponentData(ClientCharacter, new NetworkId { Normal = CharacterNetworkId });
+            ClientCharacter = CreateClientCharacter();
         }
 
         public World Server { get; }
@@ -78,7 +77,7 @@ namespace ProjectM
         public Entity Character { get; }
         public Entity Target { get; }
         public Entity ClientUser { get; }
-        public Entity ClientCharacter { get; }
+        public Entity ClientCharacter { get; private set; }
         /// <summary>The unit a SpawnUnitEvent made last.</summary>
         public Entity LastSpawned => _spawns.LastSpawned;
         /// <summary>Every chat line that reached the client, oldest first.</summary>
@@ -134,6 +133,22 @@ namespace ProjectM
             em.AddComponentData(source, new EntityOwner { Owner = owner });
             new ServerGameManager(Server).DealDamage(source, unit, GamePrefabs.Projectile, amount, 0f, 1f, true, false, false, null, MainDamageType.Physical);
             Frame(2);
+        }
+
+        /// <summary>The client's character entity is destroyed and made anew, as on a respawn.</summary>
+        public void Respawn()
+        {
+            Client.EntityManager.DestroyEntity(ClientCharacter);
+            ClientCharacter = CreateClientCharacter();
+            Frame();
+        }
+
+        private Entity CreateClientCharacter()
+        {
+            EntityManager client = Client.EntityManager;
+            Entity character = client.CreateEntity(ComponentType.ReadWrite<LocalCharacter>(), ComponentType.ReadWrite<NetworkId>(), ComponentType.ReadWrite<Unity.Transforms.Translation>());
+            client.SetComponentData(character, new NetworkId { Normal = CharacterNetworkId });
+            return character;
         }
 
         public void UnlockVBlood(PrefabGUID vblood)

@@ -46,6 +46,7 @@ public sealed class ClientTests : GameTests
     [Fact]
     public void Send_builds_the_chat_event_and_only_system_admin_and_game_mode_lines_are_replies()
     {
+        _f.Game.Respawn();
         Assert.True(ClientBridge.Send(".menu"));
         EntityManager em = _f.Game.Client.EntityManager;
         Entity sent = em.CreateEntityQuery(ComponentType.ReadOnly<ChatMessageEvent>()).ToEntityArray(Unity.Collections.Allocator.Temp)[0];

@@ -74,6 +74,7 @@ public sealed class CombatTests : GameTests
         Assert.Equal(591725925, _f.Em.GetComponentData<PrefabGUID>(boss)._Value);
         Assert.Equal(5f, _f.Em.GetComponentData<Translation>(boss).Value.z, 3);
         Assert.Equal(2f, _f.Stats(_f.BuffOn(boss, GameFixture.RuneBuff))[0].Value);
+        _f.Game.Seconds(61f); // past the boost's window of 30 + 30 s: the live boss still blocks
         Assert.Equal("A Nocturne summon is already active. Deal with it first.", _f.Chat(".nocturne summon 1").Single());
 
         _f.Game.Kill(boss);
