@@ -365,8 +365,8 @@ namespace NocturneMod
             SetBossStats("morgana", PercentStat(UnitStatType.SpellPower, 0.14f), PercentStat(UnitStatType.SpellCooldownRecoveryRate, 0.12f), PercentStat(UnitStatType.MovementSpeed, 0.05f));
             SetBossStats("tristan", PercentStat(UnitStatType.PhysicalPower, 0.12f), PercentStat(UnitStatType.PrimaryAttackSpeed, 0.10f), PercentStat(UnitStatType.MovementSpeed, 0.05f));
             SetBossStats("vincent", PercentStat(UnitStatType.PhysicalPower, 0.10f), PercentStat(UnitStatType.SpellPower, 0.08f), PercentStat(UnitStatType.PhysicalResistance, 0.10f), PercentStat(UnitStatType.MaxHealth, 0.08f));
-            SetBossStats("livith", PercentStat(UnitStatType.PhysicalPower, 0.12f), PercentStat(UnitStatType.PrimaryAttackSpeed, 0.12f), PercentStat(UnitStatType.MovementSpeed, LethalTempoAttackSpeedPerStack));
-            SetBossStats("magnus", PercentStat(UnitStatType.MaxHealth, 0.14f), PercentStat(UnitStatType.PhysicalResistance, 0.12f), PercentStat(UnitStatType.SpellResistance, 0.12f), PercentStat(UnitStatType.PhysicalPower, LethalTempoAttackSpeedPerStack));
+            SetBossStats("livith", PercentStat(UnitStatType.PhysicalPower, 0.12f), PercentStat(UnitStatType.PrimaryAttackSpeed, 0.12f), PercentStat(UnitStatType.MovementSpeed, 0.06f));
+            SetBossStats("magnus", PercentStat(UnitStatType.MaxHealth, 0.14f), PercentStat(UnitStatType.PhysicalResistance, 0.12f), PercentStat(UnitStatType.SpellResistance, 0.12f), PercentStat(UnitStatType.PhysicalPower, 0.06f));
             SetBossStats("tourok", PercentStat(UnitStatType.PhysicalPower, 0.14f), PercentStat(UnitStatType.MaxHealth, 0.08f), PercentStat(UnitStatType.MovementSpeed, 0.05f));
             SetBossStats("carver", PercentStat(UnitStatType.PhysicalPower, 0.12f), PercentStat(UnitStatType.MaxHealth, 0.10f), PercentStat(UnitStatType.PrimaryAttackSpeed, 0.08f));
 
@@ -1402,7 +1402,7 @@ namespace NocturneMod
             }
             if (ItemCatalog.Count == 0)
                 throw new InvalidOperationException("The League item catalog is empty.");
-            Logger.LogInfo("Loaded " + ItemCatalog.Count + " League item stat profiles from patch 16.22.1.");
+            Logger.LogInfo("Loaded " + ItemCatalog.Count + " League item stat profiles from patch " + LeagueItemCatalogData.Patch + ".");
         }
 
         private static string NormalizeItemKey(string value)
