@@ -527,9 +527,9 @@ internal static class NocturneUi
         y += 42f;
 
         ParseNocturneProgress();
-        bool draculaDead = false;
+        bool sealedNoticeShown = false;
         foreach (string line in ClientBridge.Captured)
-            if (line.StartsWith("Kill Dracula")) { AddLabel(0f, y, ContentW, 22f, line, 12f, Dim, TextAlignmentOptions.Left); y += 28f; draculaDead = true; break; }
+            if (line.StartsWith("Kill Dracula")) { AddLabel(0f, y, ContentW, 22f, line, 12f, Dim, TextAlignmentOptions.Left); y += 28f; sealedNoticeShown = true; break; }
 
         for (int i = 0; i < Plugin.NocturneTiers.Count; i++)
         {
@@ -561,7 +561,7 @@ internal static class NocturneUi
             y += 36f;
         }
         y += 10f;
-        if (!draculaDead) AddLabel(0f, y, ContentW, 20f, "Kill Dracula to unseal the path, then summon each challenger and take its kit.", 11f, Dim, TextAlignmentOptions.Left);
+        if (!sealedNoticeShown) AddLabel(0f, y, ContentW, 20f, "Kill Dracula to unseal the path, then summon each challenger and take its kit.", 11f, Dim, TextAlignmentOptions.Left);
     }
 
     // ------------------------------------------------------------------

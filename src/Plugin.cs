@@ -721,7 +721,7 @@ namespace NocturneMod
             if (!entityManager.HasBuffer<ReplaceAbilityOnSlotBuff>(buffEntity))
                 return false;
 
-            DynamicBuffer<ReplaceAbilityOnSlotBuff> active = entityManager.GetBuffer<ReplaceAbilityOnSlotBuff>(buffEntity);
+            DynamicBuffer<ReplaceAbilityOnSlotBuff> buffer = entityManager.GetBuffer<ReplaceAbilityOnSlotBuff>(buffEntity);
             // Recognition needs the exact layout that ApplyBossAbilityKit writes: entry i has Slot
             // i+1, Priority BossKitPriority and the kit's i-th group id. Changing the slot
             // numbering, the priority or a kit's slot order makes carriers already on players
@@ -729,14 +729,14 @@ namespace NocturneMod
             // would be reported.
             foreach (BossKit kit in BossCatalog.Values)
             {
-                if (active.Length != kit.Slots.Length)
+                if (buffer.Length != kit.Slots.Length)
                     continue;
 
                 bool matches = true;
                 for (int i = 0; i < kit.Slots.Length; i++)
                 {
-                    ReplaceAbilityOnSlotBuff step = active[i];
-                    if (step.Slot != i + 1 || step.Priority != BossKitPriority || !step.NewGroupId.Equals(kit.Slots[i]))
+                    ReplaceAbilityOnSlotBuff entry = buffer[i];
+                    if (entry.Slot != i + 1 || entry.Priority != BossKitPriority || !entry.NewGroupId.Equals(kit.Slots[i]))
                     {
                         matches = false;
                         break;
@@ -1093,11 +1093,11 @@ namespace NocturneMod
             if (!entityManager.HasComponent<UnitLevel>(entity))
                 return 1;
 
-            int modernLevel = entityManager.GetComponentData<UnitLevel>(entity).Level._Value;
+            int unitLevel = entityManager.GetComponentData<UnitLevel>(entity).Level._Value;
             // Levels are clamped to 1..100 first. Integer division: level 50 gives 1 + 49 × 17 /
             // 99 = 1 + 833 / 99 = 9, and level 100 gives 18. A unit without UnitLevel counts as
             // level 1.
-            int clampedLevel = Math.Min(Math.Max(modernLevel, 1), 100);
+            int clampedLevel = Math.Min(Math.Max(unitLevel, 1), 100);
             // League level: 1 + (level - 1) * 17 / 99  => 1-18 range
             return 1 + ((clampedLevel - 1) * 17) / 99;
         }
@@ -2549,8 +2549,8 @@ namespace NocturneMod
                     if (!guids[i].Equals(summon.Prefab)) continue;
                     if (!entityManager.HasComponent<Translation>(entities[i])) continue;
 
-                    float3 end = entityManager.GetComponentData<Translation>(entities[i]).Value;
-                    float2 delta = new float2(end.x, end.z) - summon.Position;
+                    float3 unitPosition = entityManager.GetComponentData<Translation>(entities[i]).Value;
+                    float2 delta = new float2(unitPosition.x, unitPosition.z) - summon.Position;
                     if (math.lengthsq(delta) < 15f * 15f) // 15 units around the summon point
                         return entities[i];
                 }
@@ -3113,7 +3113,7 @@ namespace NocturneMod
             LethalTempoStacks[player] = stacks;
         }
 
-        internal static Entity FindLethalTempoOwner(Entity source, EntityManager entityManager)
+        internal static Entity FindRuneOwner(Entity source, EntityManager entityManager)
         {
             Entity current = source;
             // Follows EntityOwner links from the damage source for at most 8 hops until it reaches

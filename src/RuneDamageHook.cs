@@ -23,7 +23,7 @@ internal static class RuneDamageHook
             foreach (DealDamageEvent damage in events)
             {
                 // The plug-in's own bonus hits come back here as events too; they are not processed again.
-                Entity player = Plugin.FindLethalTempoOwner(damage.SpellSource, entityManager);
+                Entity player = Plugin.FindRuneOwner(damage.SpellSource, entityManager);
                 if (player != Entity.Null && !Plugin.ConsumeBonusDamageEvent(player, damage.Target))
                     Plugin.ProcessRuneHit(player, damage.Target, entityManager, serverGameManager);
                 Plugin.ProcessRuneDamageTaken(damage.Target, entityManager, serverGameManager);
