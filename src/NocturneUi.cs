@@ -169,7 +169,7 @@ internal static class NocturneUi
         ApplyColors(button);
         // Under IL2CPP a managed Action must be converted to an IL2CPP UnityAction before Unity
         // can store it as a listener.
-        button.onClick.AddListener(DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction>((Action)ToggleFromLauncher));
+        button.onClick.AddListener(DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction>(ToggleFromLauncher));
         var label = NewRect(rt, "Label");
         Fill(label);
         AddText(label, "Nocturne  [F8]", 13f, Text, TextAlignmentOptions.Center);
@@ -212,7 +212,7 @@ internal static class NocturneUi
                 () => SelectTab(tabIndex));
             // This is the Image that AddButton made the target graphic. Rebuild recolours it to
             // mark the active tab.
-            _tabImages[i] = ((Component)button).GetComponent<Image>();
+            _tabImages[i] = button.GetComponent<Image>();
         }
 
         _content = NewRect(rt, "Content");
@@ -362,8 +362,7 @@ internal static class NocturneUi
         _selectedRune = key;
         // Select buttons exist only on rows whose rune tree equals _runeTree, so the tree sent is
         // the one being viewed.
-        string tree = _runeTree!;
-        ClientBridge.Send(".rune " + tree + " " + key);
+        ClientBridge.Send(".rune " + _runeTree + " " + key);
         ClientBridge.Dirty = true;
     }
 
@@ -495,11 +494,10 @@ internal static class NocturneUi
         // line is found.
         _tierStates = new string[Plugin.NocturneTiers.Count];
         for (int i = 0; i < _tierStates.Length; i++) _tierStates[i] = "locked";
-        var captured = ClientBridge.Captured;
-        foreach (string line in captured)
+        foreach (string line in ClientBridge.Captured)
         {
             // A "Kill Dracula" line means the path is still sealed, so every tier stays locked.
-            if (line.StartsWith("Kill Dracula") ) return;
+            if (line.StartsWith("Kill Dracula")) return;
             if (!line.StartsWith("Nocturne path progress:")) continue;
             // After the prefix, tokens are separated by double spaces. Only "[x]" (done) and "[>]"
             // (next) tokens change a tier, and all other tokens are skipped.
@@ -594,7 +592,7 @@ internal static class NocturneUi
         var button = rt.gameObject.AddComponent<Button>();
         button.targetGraphic = image;
         ApplyColors(button);
-        button.onClick.AddListener(DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction>((Action)action));
+        button.onClick.AddListener(DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction>(action));
         var labelRt = NewRect(rt, "Label");
         Fill(labelRt);
         AddText(labelRt, label, fontSize, Text, TextAlignmentOptions.Center);

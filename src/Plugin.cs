@@ -1178,9 +1178,9 @@ namespace NocturneMod
             if (DebugLogging != null && !DebugLogging.Value) return;
             try
             {
-                string folder = System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
-                using (var stream = new System.IO.FileStream(System.IO.Path.Combine(folder, "NocturneCraft-debug.log"), System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite))
-                using (var writer = new System.IO.StreamWriter(stream)) writer.WriteLine(DateTime.UtcNow.ToString("O") + " " + message);
+                string folder = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
+                using (var stream = new FileStream(Path.Combine(folder, "NocturneCraft-debug.log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                using (var writer = new StreamWriter(stream)) writer.WriteLine(DateTime.UtcNow.ToString("O") + " " + message);
             }
             catch { }
         }
